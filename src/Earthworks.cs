@@ -18,12 +18,12 @@ static readonly MethodInfo RockReload=AccessTools.Method(typeof(MineRock5),"Chec
 static readonly MethodInfo OldRockReload=AccessTools.Method(typeof(MineRock),"UpdateVisability");
 internal static List<Segment> Plan(Goal start,List<Goal> goals){
 if(!FollowTerrain.Value){
-var route=RoutePlanner.Plan(start.Position,start.Direction,goals,Primitives,SearchNodes.Value,MaxSegments.Value,null,null);
-ValidateRails(route);
+var simple=RoutePlanner.Plan(start.Position,start.Direction,goals,Primitives,SearchNodes.Value,MaxSegments.Value,null,null);
+ValidateRails(simple);
 var basic=new Ground();
-if(Bridges.Value)for(var i=0;i<route.Count;i++)basic.Validate(Points(route[i]).ToArray(),Profile(route,i));
-BridgeWorks.Plan(route,basic);
-return route;
+if(Bridges.Value)for(var i=0;i<simple.Count;i++)basic.Validate(Points(simple[i]).ToArray(),Profile(simple,i));
+BridgeWorks.Plan(simple,basic);
+return simple;
 }
 var ground=new Ground();
 var searchGoals=TerrainSearch.Goals(start,goals,ground.Height,ZoneSystem.instance.m_waterLevel,BedOffset,Bridges.Value,BridgeThreshold.Value);
@@ -112,7 +112,7 @@ if(prefab.GetComponentInChildren<Container>(true))features|=ObstacleFeatures.Con
 if(prefab.GetComponentInChildren<Character>(true))features|=ObstacleFeatures.Character;
 if(prefab.GetComponent<TeleportWorld>())features|=ObstacleFeatures.Portal;
 var kind=ObstaclePolicy.Classify(((UnityEngine.Object)prefab).name,features);
-if(kind==ObstacleKind.None)continue;
+if(kind==ObstacleKind.Ignore)continue;
 // Only natural obstacles may be removed; any other non-ignored kind makes the whole segment
 // refuse.
 var destroys=kind!=ObstacleKind.Natural;

@@ -52,7 +52,6 @@ public sealed class Job {
 
 /// <summary>The exact rule used after a crash reload to perform or abandon a
 /// durable debit/create transition without ever duplicating or losing stock.</summary>
-public enum Recovery { Commit, Debit, Create, Retry, Blocked }
 public static class JobRules {
   public static Recovery Recover(string inventory,Pending pending,bool exists) {
     // A null Pending has nothing to recover and is treated as a retry.

@@ -2,11 +2,6 @@ using System;
 using System.Linq;
 namespace RailroadsAutomation;
 
-/// <summary>Enumerable evidence to separate natural obstacles from player structures.</summary>
-[Flags]
-public enum ObstacleFeatures { Character=1,Container=2,Portal=4,Destructible=8,Tree=16,Rock=32,Pickable=64,Piece=128 }
-public enum ObstacleKind { Ignore,Container,Building,Natural,Unknown }
-
 public static class ObstaclePolicy {
   public static ObstacleKind Classify(string name,ObstacleFeatures f) {
     // The order matters: characters are ignored first, containers and portals are never treated as

@@ -235,7 +235,7 @@ namespace RailroadsAutomation
         {
             Window.Dispose();
             PrefabManager.OnVanillaPrefabsAvailable -= Registry.Register;
-            harmony?.UnpatchSelf();
+            harmony?.UnpatchAll(harmony.Id);
         }
     }
 

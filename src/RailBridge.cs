@@ -32,7 +32,7 @@ internal static class RailBridge
 
     internal static void Bind()
     {
-        var plugin = BepInEx.Bootstrap.Chainloader.PluginInfos["vladasz.railroads"].Instance;
+        var plugin = BepInEx.Bootstrap.Chainloader.PluginInfos["example.railroads"].Instance;
         var a = plugin.GetType().Assembly;
         railTrack = a.GetType("Blackforge.RailTrack", true);
         station = a.GetType("Blackforge.Station", true);

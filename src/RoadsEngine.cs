@@ -378,7 +378,7 @@ internal sealed class Ground {
         if (old < ZoneSystem.instance.m_waterLevel - 0.5) continue;
         double desired, offset;
         var status = Grading.Evaluate(old, target, distance, bed, Plugin.ShoulderWidth.Value, region.Data.Level[index], region.Data.Smooth[index], Plugin.MaxEarthwork.Value, out desired, out offset);
-        if (status == Grading.Limit.None) continue;
+        if (status == Grading.Limit.Outside) continue;
         if (status == Grading.Limit.TooMuch) return L.Key("raa_earthworks_006") + Math.Round(point.x) + ", " + Math.Round(point.z) + L.Key("raa_earthworks_007") + Math.Round(Math.Abs(desired - old), 1) + L.Key("raa_earthworks_008") + Plugin.MaxEarthwork.Value + L.Key("raa_earthworks_009");
         if (status == Grading.Limit.NativeLimit) return L.Key("raa_earthworks_010") + Math.Round(point.x) + ", " + Math.Round(point.z) + L.Key("raa_earthworks_011");
         // The cost is the mean squared height change over the vertices that were edited.
