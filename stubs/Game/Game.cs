@@ -469,9 +469,9 @@ public sealed class Menu : MonoBehaviour
     void Awake() { instance = this; }
     [MethodImpl(MethodImplOptions.NoInlining)]
     public static bool IsVisible() => instance && instance.m_visible;
-    /// <summary>Escape opens the game's menu.</summary>
+    /// <summary>Escape opens the game's menu, unless a storage takes it.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void Update() { if (Input.GetKeyDown(KeyCode.Escape) && !IsVisible()) m_visible = true; }
+    public void Update() { if (Input.GetKeyDown(KeyCode.Escape) && !IsVisible() && !InventoryGui.IsVisible()) m_visible = true; }
 }
 
 public sealed class InventoryGui : MonoBehaviour
