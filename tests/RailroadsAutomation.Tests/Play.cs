@@ -39,18 +39,26 @@ sealed class Play : IDisposable
         return id;
     }
 
-    /// <summary>A site beside a line running north from (5, 0) to (5, length), its console open on that line.</summary>
-    public string Line(string name, float length)
+    /// <summary>A site beside a line running north from (x, 0) to (x, length), its console open on that line.</summary>
+    public string Line(string name, float length, float x = 5)
     {
-        var site = Place("raa_construction_site", -3, 0);
-        Mark("raa_route_start", 5, 0, name);
-        Mark("raa_route_end", 5, length, name);
+        var site = Place("raa_construction_site", x - 8, 0);
+        Mark("raa_route_start", x, 0, name);
+        Mark("raa_route_end", x, length, name);
         Run("use " + site, "type " + name, "click Rename");
         return site;
     }
 
     /// <summary>What the console shows on one of its labels.</summary>
     public string Shows(string label) => Run("show").Split('\n').FirstOrDefault(l => l.StartsWith(label + ": "))?.Substring(label.Length + 2).TrimEnd() ?? "";
+
+    /// <summary>Lets the game run, a frame at a time, until the console's status begins with the text.</summary>
+    public string Await(string status, int frames = 400)
+    {
+        var shown = Shows("Status");
+        for (var i = 0; i < frames && !shown.StartsWith(status); i++) shown = Shows("Status");
+        return shown;
+    }
 
     public static ZDO Object(string id) => ZDOMan.instance.GetObjects().First(z => z.m_uid.ID.ToString() == id);
 
