@@ -20,6 +20,7 @@ public class PlanningTests
         Assert.Contains("Wood: 60 / 0", shown);
         Assert.Contains("Preview: 64 points from 5.0 32.5 0.0 to 5.0 32.5 60.0", shown);
         Assert.Equal(new V(5, 32.25, 60), Plan(site).Segments.Last().End);
+        Assert.Equal(34, RailBridge.Primitives.Count);
     }
 
     [Fact]

@@ -237,9 +237,9 @@ public class SavedStateRuleTests
     [Fact]
     public void RenderReplacesKeysInText()
     {
-        string text = "<" + L.Key("raa_job_001") + "|" + L.Key("raa_job_002") + ">";
-        Assert.Equal("<Not planned yet.|Saved line data is too large.>", L.Render(text, "English"));
-        Assert.Equal("<Линия ещё не спланирована.|Сохранённые данные линии слишком велики.>", L.Render(text, "Russian"));
+        string text = L.Key("raa_earthworks_006") + "3, 50" + L.Key("raa_earthworks_007") + 4 + L.Key("raa_earthworks_008") + 3 + L.Key("raa_earthworks_009");
+        Assert.Equal("Cut or fill too deep at 3, 50: 4 m needed, the limit is 3 m (Maximum Cut Or Fill).", L.Render(text, "English"));
+        Assert.Equal("Слишком большая выемка или насыпь в точке 3, 50: нужно 4 м при пределе 3 м (настройка Maximum Cut Or Fill).", L.Render(text, "Russian"));
         Assert.Equal("a[raa_missing]b", L.Render("a" + L.Key("raa_missing") + "b", "Russian"));
         // An opening marker with no closing one stays as it is.
         Assert.Equal("Not planned yet. \uE000raa_job_001", L.Render(L.Key("raa_job_001") + " \uE000raa_job_001", "English"));
