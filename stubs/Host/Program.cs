@@ -156,7 +156,7 @@ public sealed class Session : IDisposable
     }
 
     static ZDO Find(string id) => ZDOMan.instance.GetObjects().FirstOrDefault(z => z.m_uid.ID.ToString() == id);
-    static string Name(ZDO zdo) => ZNetScene.instance.GetPrefab(zdo.GetPrefab())?.name ?? zdo.GetPrefab().ToString();
+    string Name(ZDO zdo) => ZNetScene.instance.GetPrefab(zdo.GetPrefab())?.name ?? (zdo == player.GetComponent<ZNetView>().GetZDO() ? "Player" : zdo.GetPrefab().ToString());
     static string At(Vector3 p) => p.x.ToString("F1") + " " + p.y.ToString("F1") + " " + p.z.ToString("F1");
     static GameObject Console() => Resources.FindObjectsOfTypeAll<Canvas>().Select(c => c.gameObject).FirstOrDefault(o => o.name == "RailroadsAutomation" && o.activeInHierarchy);
 

@@ -42,8 +42,8 @@ public class BuildTests
             for (var z = 2; z < 32; z++) play.Run($"place Bush01 5 {z}");
             play.Run("place wood_wall 5 40");
             var site = play.Line("Line A", 60);
-            play.Run("click Plan", "put " + site + " Wood 10", "click Start", "wait 1.5");
-            Assert.Equal("Not enough materials in the chest: need Wood ×32", play.Shows("Status"));
+            play.Run("click Plan", "put " + site + " Wood 10", "click Start");
+            Assert.Equal("Not enough materials in the chest: need Wood ×32", play.Await("Not enough"));
             Assert.Contains("Wood: 60 / 10", play.Run("show"));
             play.Run("put " + site + " Wood 90", "click Store", "wait 2");
             Assert.Equal("Waiting: the chest is open.", L.Render(Engine.Read(Play.Object(site)).Status));
@@ -55,8 +55,8 @@ public class BuildTests
         using (var far = new Play())
         {
             var site = far.Line("Far", 40, 1100);
-            far.Run("click Plan", "put " + site + " Wood 100", "click Start", "wait 1.5");
-            Assert.Equal("Waiting: part of the section lies in terrain that has not been generated yet.", far.Shows("Status"));
+            far.Run("click Plan", "put " + site + " Wood 100", "click Start");
+            Assert.Equal("Waiting: part of the section lies in terrain that has not been generated yet.", far.Await("Waiting"));
         }
     }
 
@@ -65,7 +65,7 @@ public class BuildTests
     {
         using var play = new Play();
         var site = play.Line("Line A", 60);
-        play.Run("click Plan", "put " + site + " Wood 100", "click Start");
+        play.Run("click Plan", "put " + site + " Wood 150", "click Start");
         var zdo = Play.Object(site);
         string Interrupt(int index, string then, Func<Job, bool> done)
         {
@@ -77,16 +77,20 @@ public class BuildTests
             Engine.Save(zdo, job);
             if (then == "debit") RailBridge.StoreInventory(zdo, job.Pending.After); else play.Run(then);
             for (var i = 0; i < 30 && !done(Engine.Read(zdo)); i++) play.Run("wait 0.1");
-            play.Run("wait 0.5");
+            play.Run("wait 0.7");
             return play.Shows("Status");
         }
         Assert.Equal("Interrupted step undone; no materials were taken.", Interrupt(0, "show", j => j.Pending == null));
-        Assert.Contains("Wood: 60 / 100", play.Run("show"));
+        Assert.Contains("Wood: 60 / 150", play.Run("show"));
         Assert.Equal("Interrupted step completed.", Interrupt(0, "debit", j => j.Pending == null));
-        Assert.Contains("Wood: 60 / 68", play.Run("show"));
+        Assert.Contains("Wood: 60 / 118", play.Run("show"));
+        Assert.Equal("Interrupted step completed.", Interrupt(0, "show", j => j.Pending == null));
+        Assert.Contains("Wood: 60 / 86", play.Run("show"));
+        Assert.Equal("Interrupted step completed.", Interrupt(0, "debit", j => j.Pending == null));
+        Assert.Contains("Wood: 60 / 54", play.Run("show"));
         Assert.Single(RailBridge.Tracks);
         Assert.Equal("Paused: the chest contents changed during a construction step.", Interrupt(1, "put " + site + " Wood 1", j => !j.Active));
-        Assert.Contains("Wood: 60 / 69", play.Run("show"));
+        Assert.Contains("Wood: 60 / 55", play.Run("show"));
         Assert.Single(RailBridge.Tracks);
     }
 
