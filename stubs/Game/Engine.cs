@@ -42,7 +42,6 @@ namespace UnityEngine
         internal readonly List<Component> components = new List<Component>();
         bool active = true;
         public Transform transform { get; private set; }
-        public GameObject gameObject => this;
         public GameObject() : this("New Game Object") { }
         public GameObject(string name, params Type[] types)
         {
@@ -153,8 +152,6 @@ namespace UnityEngine
         public Quaternion localRotation { get; set; } = Quaternion.identity;
         public Vector3 localScale { get; set; } = Vector3.one;
         public Transform parent { get; private set; }
-        public int childCount => children.Count;
-        public Transform GetChild(int index) => children[index];
         public Vector3 position
         {
             get => parent == null ? localPosition : parent.localToWorldMatrix.MultiplyPoint3x4(localPosition);
@@ -165,7 +162,6 @@ namespace UnityEngine
             get => parent == null ? localRotation : parent.rotation * localRotation;
             set => localRotation = parent == null ? value : Quaternion.Inverse(parent.rotation) * value;
         }
-        public Vector3 forward => rotation * Vector3.forward;
         public Matrix4x4 localToWorldMatrix => parent == null ? Matrix4x4.TRS(localPosition, localRotation, localScale) : parent.localToWorldMatrix * Matrix4x4.TRS(localPosition, localRotation, localScale);
         public Matrix4x4 worldToLocalMatrix => localToWorldMatrix.inverse;
         public void SetParent(Transform p) { SetParent(p, true); }
@@ -215,10 +211,6 @@ namespace UnityEngine
         public static Vector3 operator *(Vector3 a, float n) => new Vector3(a.x * n, a.y * n, a.z * n);
         public static Vector3 operator *(float n, Vector3 a) => a * n;
         public static Vector3 operator /(Vector3 a, float n) => new Vector3(a.x / n, a.y / n, a.z / n);
-        public static bool operator ==(Vector3 a, Vector3 b) => (a - b).sqrMagnitude < 1e-10f;
-        public static bool operator !=(Vector3 a, Vector3 b) => !(a == b);
-        public override bool Equals(object o) => o is Vector3 v && this == v;
-        public override int GetHashCode() => HashCode.Combine(x, y, z);
         public static float Distance(Vector3 a, Vector3 b) => (a - b).magnitude;
         public static Vector3 Scale(Vector3 a, Vector3 b) => new Vector3(a.x * b.x, a.y * b.y, a.z * b.z);
         public override string ToString() => ToString("F2");
@@ -312,7 +304,7 @@ namespace UnityEngine
     }
 
     public enum PrimitiveType { Sphere, Capsule, Cylinder, Cube, Plane, Quad }
-    public enum KeyCode { None, Escape = 27, E = 101 }
+    public enum KeyCode { None, Escape = 27 }
     public enum CursorLockMode { None, Locked, Confined }
     public enum RenderMode { ScreenSpaceOverlay, ScreenSpaceCamera, WorldSpace }
     public enum TextAnchor { UpperLeft, UpperCenter, UpperRight, MiddleLeft, MiddleCenter, MiddleRight, LowerLeft, LowerCenter, LowerRight }
@@ -320,7 +312,7 @@ namespace UnityEngine
     /// <summary>Fed by the host: its clock and the keys pressed this frame.</summary>
     public static class Time
     {
-        public static float unscaledTime, time, deltaTime;
+        public static float unscaledTime;
     }
 
     public static class Input
@@ -341,7 +333,7 @@ namespace UnityEngine
     public sealed class CapsuleCollider : Collider { public Vector3 center; public float radius = 0.5f, height = 2; public int direction = 1; }
     public sealed class MeshCollider : Collider { public Mesh sharedMesh; }
     public sealed class Mesh : Object { public Bounds bounds; }
-    public class Renderer : Component { public Material sharedMaterial; public bool enabled = true; }
+    public class Renderer : Component { public Material sharedMaterial; }
     public sealed class MeshRenderer : Renderer { }
     public sealed class LineRenderer : Renderer
     {

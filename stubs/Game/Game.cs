@@ -58,8 +58,8 @@ public sealed class ZDO
     readonly Dictionary<int, object> values = new Dictionary<int, object>();
     Vector3 position; Quaternion rotation = Quaternion.identity; int prefab; long owner;
     public Vector3 GetPosition() => position;
-    public void SetPosition(Vector3 p) { position = p; }
     public Quaternion GetRotation() => rotation;
+    public void SetPosition(Vector3 p) { position = p; }
     public void SetRotation(Quaternion q) { rotation = q; }
     public int GetPrefab() => prefab;
     public void SetPrefab(int hash) { prefab = hash; }
@@ -74,7 +74,6 @@ public sealed class ZDO
     public void Set(int key, float v) { values[key] = v; }
     public void Set(int key, bool v) { values[key] = v ? 1 : 0; }
     public void Set(int key, byte[] v) { values[key] = v; }
-    public void Set(int key, Vector3 v) { values[key] = v; }
     public string GetString(int key, string fallback = "") => Get(key, fallback);
     public int GetInt(int key, int fallback = 0) => Get(key, fallback);
     public long GetLong(int key, long fallback = 0) => Get(key, fallback);
@@ -139,7 +138,7 @@ public class ZNetView : MonoBehaviour
     /// <summary>Set by whoever instantiates an object for a ZDO, read by the next Awake.</summary>
     public static ZDO m_initZDO;
     public ZDO.ObjectType m_type;
-    public bool m_distant, m_persistent = true;
+    public bool m_distant;
     ZDO m_zdo;
     readonly Dictionary<string, Delegate> rpcs = new Dictionary<string, Delegate>();
     void Awake()

@@ -148,7 +148,7 @@ public sealed class Session : IDisposable
     /// <summary>One frame of 0.1 s: the clock advances, the game loads what is near the player, every behaviour updates.</summary>
     void Frame()
     {
-        Time.deltaTime = 0.1f; Time.unscaledTime += 0.1f; Time.time += 0.1f;
+        Time.unscaledTime += 0.1f;
         ZNet.instance.m_time += 0.1;
         ZNetScene.instance.CreateObjects(player.transform.position, 128);
         Component.UpdateAll();
