@@ -101,16 +101,14 @@ public sealed class ZDOMan
     public void DestroyZDO(ZDO zdo) { zdo.valid = false; m_objectsByID.Remove(zdo.m_uid); }
 }
 
-public sealed class ZNet
+/// <summary>An engine object, so that the engine's truth test applies.</summary>
+public sealed class ZNet : Object
 {
     public static ZNet instance;
     public static long m_uid = 1;
     public bool m_isServer = true;
     public double m_time;
     public ZNet() { instance = this; }
-    public static bool operator true(ZNet z) => z != null;
-    public static bool operator false(ZNet z) => z == null;
-    public static bool operator !(ZNet z) => z == null;
     public static long GetUID() => m_uid;
     public bool IsServer() => m_isServer;
     public double GetTimeSeconds() => m_time;
@@ -160,16 +158,14 @@ public class ZNetView : MonoBehaviour
     }
 }
 
-public sealed class ZNetScene
+/// <summary>An engine object, so that the engine's truth test applies.</summary>
+public sealed class ZNetScene : Object
 {
     public static ZNetScene instance;
     public readonly List<GameObject> m_prefabs = new List<GameObject>();
     public readonly Dictionary<int, GameObject> m_namedPrefabs = new Dictionary<int, GameObject>();
     public readonly Dictionary<ZDO, ZNetView> m_instances = new Dictionary<ZDO, ZNetView>();
     public ZNetScene() { instance = this; }
-    public static bool operator true(ZNetScene z) => z != null;
-    public static bool operator false(ZNetScene z) => z == null;
-    public static bool operator !(ZNetScene z) => z == null;
     public void AddPrefab(GameObject prefab) { m_prefabs.Add(prefab); m_namedPrefabs[prefab.name.GetStableHashCode()] = prefab; }
     public GameObject GetPrefab(string name) => GetPrefab(name.GetStableHashCode());
     public GameObject GetPrefab(int hash) => m_namedPrefabs.TryGetValue(hash, out var p) ? p : null;
@@ -196,15 +192,13 @@ public sealed class ZNetScene
     }
 }
 
-public sealed class ZoneSystem
+/// <summary>An engine object, so that the engine's truth test applies.</summary>
+public sealed class ZoneSystem : Object
 {
     public static ZoneSystem instance;
     public float m_waterLevel = 30, m_zoneSize = 64;
     public GameObject m_zonePrefab;
     public ZoneSystem() { instance = this; }
-    public static bool operator true(ZoneSystem z) => z != null;
-    public static bool operator false(ZoneSystem z) => z == null;
-    public static bool operator !(ZoneSystem z) => z == null;
     public static Vector2s GetZone(Vector3 p) => new Vector2s((int)Math.Floor((p.x + 32) / 64), (int)Math.Floor((p.z + 32) / 64));
     public static Vector3 GetZonePos(Vector2s zone) => new Vector3(zone.x * 64, 0, zone.y * 64);
     /// <summary>The world is generated within about a kilometre of its centre.</summary>
