@@ -223,7 +223,8 @@ public sealed class Heightmap : MonoBehaviour
     public GameObject m_terrainCompilerPrefab;
     /// <summary>No zone is loaded around the host's player: the plug-in works on stored terrain data.</summary>
     public static Heightmap FindHeightmap(Vector3 point) => null;
-    public static bool GetHeight(Vector3 point, out float height) { height = 0; return false; }
+    /// <summary>The ground where the player would stand: the world generator's height there.</summary>
+    public static bool GetHeight(Vector3 point, out float height) { height = WorldGenerator.instance.GetHeight(point.x, point.z); return true; }
     public bool GetWorldHeight(Vector3 point, out float height) { height = 0; return false; }
     public float GetHeight(int x, int z) => 0;
     public void Regenerate() { }

@@ -109,4 +109,15 @@ public class PlanningTests
         play.Run("click Plan");
         Assert.Equal("Cut or fill too deep at 3, 50: 4 m needed, the limit is 3 m (Maximum Cut Or Fill).", play.Shows("Status"));
     }
+
+    [Fact]
+    public void AutoGradeOffRefusesTrackUnderTheGround()
+    {
+        using var play = new Play("[Earthworks]", "Auto Grade = false");
+        play.Run("terrain -60 20 60 26 33.5");
+        var site = play.Line("Bump", 50);
+        play.Run("click Plan", "put " + site + " Wood 100", "click Start");
+        Assert.Equal("The track would go underground and Auto Grade is off.", play.Await("The track"));
+        Assert.DoesNotContain("bf_track", play.Run("list"));
+    }
 }
