@@ -34,7 +34,7 @@ internal static class L {
   internal static string Key(string key)=>Open+key+Close;
   internal static string Native(string message) {
     // A message that is only one key becomes a "$key" token for native localization.
-    if(message.Length>2&&message[0]==Open&&message[message.Length-1]==Close)return "$"+message.Substring(1,message.Length-2);
+    if(message.Length>2&&message[0]==Open&&message.IndexOf(Close)==message.Length-1)return "$"+message.Substring(1,message.Length-2);
     return Render(message);
   }
   internal static string Render(string message)=>Render(message,Selected);

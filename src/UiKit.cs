@@ -21,7 +21,7 @@ namespace RailroadsAutomation { internal static class UiKit {
   /// The font lookup is cached after the first success; the built-in font is the fallback when no
   /// matching game font is loaded.
   /// </summary>
-  public static Text Label(RectTransform r,string text,int size=17,Color? color=null,TextAnchor align=TextAnchor.UpperLeft){if(!font)font=Resources.FindObjectsOfTypeAll<Font>().FirstOrDefault(f=>f&&f.name.IndexOf("Averia",StringComparison.OrdinalIgnoreCase)>=0);if(!font)font=Resources.GetBuiltinResource<Font>("LegacyRuntime.ttf");var t=r.gameObject.AddComponent<Text>();t.font=font;t.text=L.Render(text);t.fontSize=size;t.color=color??TextColor;t.supportRichText=false;t.raycastTarget=false;t.alignment=align;return t;}
+  public static Text Label(RectTransform r,string text,int size=17,Color? color=null,TextAnchor align=TextAnchor.UpperLeft){if(!font)font=Resources.FindObjectsOfTypeAll<Font>().FirstOrDefault(f=>f&&f.name.IndexOf("Averia",StringComparison.OrdinalIgnoreCase)>=0);var t=r.gameObject.AddComponent<Text>();t.font=font?font:Resources.GetBuiltinResource<Font>("LegacyRuntime.ttf");t.text=L.Render(text);t.fontSize=size;t.color=color??TextColor;t.supportRichText=false;t.raycastTarget=false;t.alignment=align;return t;}
   /// <summary>
   /// Highlight colour above 1 brightens the button tint.
   /// </summary>

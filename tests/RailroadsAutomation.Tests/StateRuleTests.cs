@@ -241,6 +241,8 @@ public class SavedStateRuleTests
         Assert.Equal("Cut or fill too deep at 3, 50: 4 m needed, the limit is 3 m (Maximum Cut Or Fill).", L.Render(text, "English"));
         Assert.Equal("Слишком большая выемка или насыпь в точке 3, 50: нужно 4 м при пределе 3 м (настройка Maximum Cut Or Fill).", L.Render(text, "Russian"));
         Assert.Equal("a[raa_missing]b", L.Render("a" + L.Key("raa_missing") + "b", "Russian"));
+        // Native makes a "$key" token of a lone key only; a text that begins and ends with a key is rendered.
+        Assert.Equal(L.Render(text), L.Native(text));
         // An opening marker with no closing one stays as it is.
         Assert.Equal("Not planned yet. \uE000raa_job_001", L.Render(L.Key("raa_job_001") + " \uE000raa_job_001", "English"));
     }
