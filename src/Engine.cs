@@ -61,7 +61,7 @@ internal static class Engine {
       List<Segment> plan=goals.Count==1&&(goals[0].Position-a.Position).Length<=goals[0].Tolerance?new List<Segment>():Earthworks.Plan(a,goals);
       // A new Job replaces the old one for this line, so a fresh Id, Index 0 and no Pending go
       // with every replan.
-      job=new Job{ Line=name, Segments=plan, PlanRevision=4 };
+      job=new Job{ Line=name, Segments=plan, PlanRevision=Job.CurrentPlanRevision };
       job.Estimate=plan.SelectMany(RailBridge.Costs).GroupBy(c=>c.Prefab).Select(g=>new Cost{Prefab=g.Key,Amount=g.Sum(c=>c.Amount)}).ToList();
       job.Status=plan.Count==0?L.Key("raa_engine_011"):L.Key("raa_engine_012")+plan.Count+L.Key("raa_engine_013")+Math.Round(plan.Sum(s=>s.Length))+L.Key("raa_engine_014")+orderPlan+(a.ExistingLength>0?L.Key("raa_engine_015")+Math.Round(a.ExistingLength)+L.Key("raa_engine_016"):"")+L.Key("raa_engine_017");
       // Write runs before saving so an oversized plan throws here and nothing is stored.
@@ -72,7 +72,7 @@ internal static class Engine {
     if(command!="start")throw new InvalidOperationException(L.Key("raa_engine_021"));
     // Start needs at least one section still unbuilt.
     if(job.Segments.Count==0||job.Index>=job.Segments.Count)throw new InvalidOperationException(L.Key("raa_engine_018"));
-    if(job.PlanRevision<4)throw new InvalidOperationException(L.Key("raa_engine_019"));
+    if(job.PlanRevision<Job.CurrentPlanRevision)throw new InvalidOperationException(L.Key("raa_engine_019"));
     job.Active=true;job.Status=L.Key("raa_engine_020");job.Next=0;Save(site,job);
   }
 
@@ -121,7 +121,7 @@ internal static class Engine {
   }
   private static void TickOrder(ZDO site,Job job,double now) {
     // An active job from an older plan revision is paused instead of built.
-    if(job.Pending==null&&job.Active&&job.PlanRevision<4){job.Active=false;job.Status=L.Key("raa_engine_025");Save(site,job);return;}
+    if(job.Pending==null&&job.Active&&job.PlanRevision<Job.CurrentPlanRevision){job.Active=false;job.Status=L.Key("raa_engine_025");Save(site,job);return;}
     if(job.Pending==null&&(!job.Active||job.Index>=job.Segments.Count||job.Next>now))return;
     if(RailBridge.Busy(site)){Status(site,job,L.Key("raa_engine_026"));return;}
     try{

@@ -14,8 +14,8 @@ public sealed class Pending { public int Index; public string Before; public str
 [Serializable]
 public sealed class Job {
   /// <summary>
-  /// Format and plan revision are checked on read; CurrentPlanRevision is 4, matching the literal
-  /// checks in Engine.
+  /// Format and plan revision are checked on read; Engine writes new plans at CurrentPlanRevision
+  /// and builds no older one.
   /// </summary>
   public int Format=1; public const int CurrentPlanRevision=4; public string Id=Guid.NewGuid().ToString("N");
   public string Line="Линия1"; public int Index; public int PlanRevision;

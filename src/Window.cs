@@ -64,10 +64,10 @@ namespace RailroadsAutomation {
    }catch(Exception e){status.text=L.Render(e.GetBaseException().Message);}
   }
   /// <summary>
-  /// Only plans with revision 4 are previewed; the material is created here and destroyed in
-  /// ClearPreview.
+  /// Only plans of the current revision are previewed; the material is created here and
+  /// destroyed in ClearPreview.
   /// </summary>
-  private static void Draw(Job job){ClearPreview();if(job.Segments.Count==0||job.PlanRevision!=4)return;preview=new GameObject("RailroadsAutomationPreview");var line=preview.AddComponent<LineRenderer>();var shader=Shader.Find("Sprites/Default");if(!shader){UnityEngine.Object.Destroy(preview);return;}previewMaterial=new Material(shader);line.sharedMaterial=previewMaterial;line.startColor=line.endColor=new Color(.2f,.8f,1,.8f);line.startWidth=line.endWidth=.12f;line.useWorldSpace=true;
+  private static void Draw(Job job){ClearPreview();if(job.Segments.Count==0||job.PlanRevision!=Job.CurrentPlanRevision)return;preview=new GameObject("RailroadsAutomationPreview");var line=preview.AddComponent<LineRenderer>();var shader=Shader.Find("Sprites/Default");if(!shader){UnityEngine.Object.Destroy(preview);return;}previewMaterial=new Material(shader);line.sharedMaterial=previewMaterial;line.startColor=line.endColor=new Color(.2f,.8f,1,.8f);line.startWidth=line.endWidth=.12f;line.useWorldSpace=true;
    // Raised 0.25 m so the line is visible above terrain.
    var points=job.Segments.SelectMany(s=>RailBridge.Points(s)).Select(p=>RailBridge.U(p)+Vector3.up*.25f).ToArray();line.positionCount=points.Length;line.SetPositions(points);}
   private static void ClearPreview(){if(preview)UnityEngine.Object.Destroy(preview);if(previewMaterial)UnityEngine.Object.Destroy(previewMaterial);}
