@@ -53,26 +53,26 @@ internal static class BridgeRules {
     var count = Math.Max(1, (int)Math.Ceiling(length / 8));
     for (var index = 0; index < count; ++index) {
       var distance = length * (index + 0.5) / count;
-      var base0 = path[0];
+      var basePoint = path[0];
       for (var i = 1; i < path.Length; ++i) {
         var segment = (path[i] - path[i - 1]).Length;
         // The last segment takes any distance still left over, so rounding drift can never leave
         // the base point unset.
         if (distance <= segment || i == path.Length - 1) {
-          base0 = path[i - 1] + (path[i] - path[i - 1]) * (segment < 1e-10 ? 0 : Math.Min(1, distance / segment));
+          basePoint = path[i - 1] + (path[i] - path[i - 1]) * (segment < 1e-10 ? 0 : Math.Min(1, distance / segment));
           break;
         }
         distance -= segment;
       }
-      var groundHeight = ground(base0);
+      var groundHeight = ground(basePoint);
       // The bed offset is taken off the route height to get the underside of the deck that the
       // pier must reach.
-      var deckBase = base0.y - bed;
+      var deckBase = basePoint.y - bed;
       if (!Elevated(deckBase, groundHeight, water, threshold)) continue;
       var minimum = groundHeight;
       // Uses the lowest of nine ground samples across the pier footprint, so the pier reaches
       // ground at its lowest corner and no part of it hangs free.
-      foreach (var x in new[] { -radius, 0, radius }) foreach (var z in new[] { -radius, 0, radius }) minimum = Math.Min(minimum, ground(base0 + new V(x, 0, z)));
+      foreach (var x in new[] { -radius, 0, radius }) foreach (var z in new[] { -radius, 0, radius }) minimum = Math.Min(minimum, ground(basePoint + new V(x, 0, z)));
       var height = deckBase - minimum;
       // The 0.001 tolerance keeps a pier exactly at the maximum height from being rejected through
       // rounding.
@@ -82,7 +82,7 @@ internal static class BridgeRules {
       var blocks = Math.Max(1, (int)Math.Ceiling((height + 0.15) / blockHeight));
       // The foot is placed so that the top of the stack lands exactly at the deck base, and any
       // surplus height goes into the ground.
-      var foot = new V(base0.x, deckBase - blocks * blockHeight, base0.z);
+      var foot = new V(basePoint.x, deckBase - blocks * blockHeight, basePoint.z);
       result.Add(new Pier { Foot = foot, Origin = foot + offset, Blocks = blocks, Step = blockHeight, Radius = radius, Stone = stone });
     }
     return result;

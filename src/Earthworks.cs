@@ -145,9 +145,9 @@ for(var i=0;i<colliders.Length;i++){
 if(colliders[i].isTrigger||rock&&health[i]<=0||old&&zdo.GetFloat(("Health"+i).GetStableHashCode(),1)<=0)continue;
 // Pier objects are tested with a narrow 1.125 m width and a depth just above the bed, ordinary
 // obstacles with the full bed-plus-shoulder width.
-var allowed=BridgeWorks.IsPier(zdo)?Contact(prefab,zdo,colliders[i],path,1.125,5,BedOffset-.05)
+var touches=BridgeWorks.IsPier(zdo)?Contact(prefab,zdo,colliders[i],path,1.125,5,BedOffset-.05)
 :Contact(prefab,zdo,colliders[i],path,width,destroys?12:5);
-if((allowed||Contact(prefab,zdo,colliders[i],pierPath,pierRadius,0,0)))hits.Add(i);}
+if((touches||Contact(prefab,zdo,colliders[i],pierPath,pierRadius,0,0)))hits.Add(i);}
 if(hits.Count==0)continue;
 if(destroys)return L.Key("raa_earthworks_030")+(kind==ObstacleKind.Container?L.Key("raa_earthworks_031"):kind==ObstacleKind.Building?L.Key("raa_earthworks_032"):L.Key("raa_earthworks_033"))+" «"+((UnityEngine.Object)prefab).name+L.Key("raa_earthworks_034")+Math.Round((double)center.x)+", "+Math.Round((double)center.z)+".";
 if(!AutoClear.Value)return L.Key("raa_earthworks_035");
@@ -170,13 +170,13 @@ return L.Key("raa_earthworks_038")+Math.Min(24,actions.Count)+L.Key("raa_earthwo
 if(regions!=null)ground.Apply(regions,(step.Start+step.End)*.5);
 return null;}
 static float[] RockHealth(ZDO zdo,int count,float initial){
-var hit=Enumerable.Repeat(initial,count).ToArray();
-var data=zdo.GetString(ZDOVars.s_health,"");if(string.IsNullOrEmpty(data))return hit;
+var health=Enumerable.Repeat(initial,count).ToArray();
+var data=zdo.GetString(ZDOVars.s_health,"");if(string.IsNullOrEmpty(data))return health;
 var package=new ZPackage(Convert.FromBase64String(data));
 // The stored health count must match the collider count, otherwise the indices would address the
 // wrong parts.
 if(package.ReadInt()!=count)throw new InvalidOperationException(L.Key("raa_earthworks_041"));
-for(var i=0;i<count;i++)hit[i]=package.ReadSingle();return hit;}
+for(var i=0;i<count;i++)health[i]=package.ReadSingle();return health;}
 static void Clear(ZDO zdo,GameObject prefab,int count,List<int>hits,float[]health){
 if(!zdo.IsOwner())throw new InvalidOperationException(L.Key("raa_earthworks_042"));
 var instance=ZNetScene.instance.FindInstance(zdo.m_uid);

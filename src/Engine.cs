@@ -40,20 +40,20 @@ internal static class Engine {
       if(job.Active) throw new InvalidOperationException(L.Key("raa_engine_005"));
       string name=job.Line;
       long owner=site.GetLong(ZDOVars.s_creator,0);
-      List<ZDO> lineMarkers=RailBridge.All.Where(z=>Registry.IsMarker(z.GetPrefab())&&z.GetLong(ZDOVars.s_creator,0)==owner).ToList();
-      List<ZDO> starts=lineMarkers.Where(z=>z.GetPrefab()==Registry.StartHash&&string.Equals(z.GetString(Keys.Name,"Линия1"),name,StringComparison.OrdinalIgnoreCase)).ToList();
-      List<ZDO> ends=lineMarkers.Where(z=>z.GetPrefab()==Registry.EndHash&&string.Equals(z.GetString(Keys.Name,"Линия1"),name,StringComparison.OrdinalIgnoreCase)).ToList();
+      List<ZDO> markers=RailBridge.All.Where(z=>Registry.IsMarker(z.GetPrefab())&&z.GetLong(ZDOVars.s_creator,0)==owner).ToList();
+      List<ZDO> starts=markers.Where(z=>z.GetPrefab()==Registry.StartHash&&string.Equals(z.GetString(Keys.Name,"Линия1"),name,StringComparison.OrdinalIgnoreCase)).ToList();
+      List<ZDO> ends=markers.Where(z=>z.GetPrefab()==Registry.EndHash&&string.Equals(z.GetString(Keys.Name,"Линия1"),name,StringComparison.OrdinalIgnoreCase)).ToList();
       // Planning needs exactly one start and one end marker for the line; none or duplicates stop
       // it.
       if(starts.Count!=1||ends.Count!=1)throw new InvalidOperationException(L.Key("raa_engine_006")+name+L.Key("raa_engine_007"));
       Goal a=RailBridge.Anchor(starts[0],true);
       Goal b=RailBridge.Anchor(ends[0],false);
-      ZDO[] ways=lineMarkers.Where(z=>z.GetPrefab()==Registry.WayHash).ToArray();
-      int[] toVisit=WaypointRules.Select(name,ways.Select(z=>z.GetString(Keys.Name,"Линия1:1")).ToArray(),ways.Select(z=>RailBridge.V3(z.GetPosition())).ToArray(),RailBridge.V3(starts[0].GetPosition()),RailBridge.V3(ends[0].GetPosition()),out bool orderValid,Lines(site));
+      ZDO[] ways=markers.Where(z=>z.GetPrefab()==Registry.WayHash).ToArray();
+      int[] toVisit=WaypointRules.Select(name,ways.Select(z=>z.GetString(Keys.Name,"Линия1:1")).ToArray(),ways.Select(z=>RailBridge.V3(z.GetPosition())).ToArray(),RailBridge.V3(starts[0].GetPosition()),RailBridge.V3(ends[0].GetPosition()),out bool automatic,Lines(site));
       // Waypoints the existing track already passes are dropped, so the count shown can be lower
       // than the number selected.
       List<Goal> goals=toVisit.Select(i=>new Goal{Position=RailBridge.Anchor(ways[i],false).Position,Tolerance=1.25}).Where(g=>!RailAnchors.AlreadyPassed(g.Position,a)).ToList();
-      string orderPlan=L.Key("raa_engine_008")+goals.Count+" / "+toVisit.Length+(orderValid?L.Key("raa_engine_009"):L.Key("raa_engine_010"));
+      string orderPlan=L.Key("raa_engine_008")+goals.Count+" / "+toVisit.Length+(automatic?L.Key("raa_engine_009"):L.Key("raa_engine_010"));
       Plugin.Log?.LogInfo(L.Render("Planning line «"+name+"»: "+orderPlan,"English"));
       goals.Add(b);
       // When only the end goal is left and it is within tolerance of the start anchor, the plan is

@@ -210,8 +210,8 @@ namespace RailroadsAutomation
                 RailBridge.Ready();
                 if (!ZNet.instance.IsServer()) return;
                 var now = ZNet.instance.GetTimeSeconds();
-                var ids = RailBridge.All.Where(z => z.GetPrefab() == Registry.CampHash).ToArray();
-                foreach (var zdo in ids)
+                var sites = RailBridge.All.Where(z => z.GetPrefab() == Registry.CampHash).ToArray();
+                foreach (var zdo in sites)
                 {
                     // An unowned site is claimed by the server unless RailBridge reports it busy;
                     // only the owner ticks it, so one peer advances each site.
@@ -311,16 +311,16 @@ namespace RailroadsAutomation
 
         static End Endpoint(V[][] lines, int index, int side)
         {
-            var parent = lines[index];
+            var line = lines[index];
             // Side 0 is the first point and side 1 the last; Outward points from the next point
             // inward out to that end.
-            int last = side == 0 ? 0 : parent.Length - 1;
+            int end = side == 0 ? 0 : line.Length - 1;
             return new End
             {
                 Line = index,
                 Side = side,
-                Point = parent[last],
-                Outward = (parent[last] - parent[side == 0 ? 1 : last - 1]).Unit,
+                Point = line[end],
+                Outward = (line[end] - line[side == 0 ? 1 : end - 1]).Unit,
             };
             }
 

@@ -388,8 +388,8 @@ internal static class RailBridge
                 var extraExtents = bounds.extents + new Vector3(0.3f / Math.Max(0.01f, Math.Abs(lossy.x)), 0.45f / Math.Max(0.01f, Math.Abs(lossy.y)), 0.3f / Math.Max(0.01f, Math.Abs(lossy.z)));
                 foreach (var p in centres)
                 {
-                    var local2 = inverse.MultiplyPoint3x4(U(p)) - bounds.center;
-                    if (Math.Abs(local2.x) < extraExtents.x && Math.Abs(local2.y) < extraExtents.y && Math.Abs(local2.z) < extraExtents.z)
+                    var localPoint = inverse.MultiplyPoint3x4(U(p)) - bounds.center;
+                    if (Math.Abs(localPoint.x) < extraExtents.x && Math.Abs(localPoint.y) < extraExtents.y && Math.Abs(localPoint.z) < extraExtents.z)
                         return L.Key("raa_railbridge_018") + prefab.name + L.Key("raa_railbridge_019");
                 }
             }
