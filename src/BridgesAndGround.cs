@@ -161,7 +161,7 @@ internal static class BridgeWorks {
     // The offset moves the spawn point so that the bottom of the collider bounds sits on the pier
     // foot and the bounds are centred on the pier axis.
     offset = new V(-bounds.center.x, -bounds.min.y, -bounds.center.z);
-    var resources = prefab.GetComponent<Piece>().m_resources.Where(r => (bool)r.m_resItem && r.m_amount > 0).ToArray();
+    var resources = prefab.GetComponent<Piece>().m_resources.Where(r => r.m_resItem && r.m_amount > 0).ToArray();
     // Exactly one resource, Stone, is required, so that StoneCost can price a pier as blocks times
     // amount.
     if (!found || resources.Length != 1 || resources[0].m_resItem.gameObject.name != "Stone" || height < 0.5 || height > 4 || radius < 0.1 || radius > 3) throw new InvalidOperationException(L.Key("raa_bridge_prefab"));

@@ -74,7 +74,7 @@ var conflict=corridor.Conflict(Points(step).ToArray(),skipRails);
 if(conflict>=0){
 var zdo=rails[conflict].Item1;var pos=zdo.GetPosition();
 var prefab=ZNetScene.instance.GetPrefab(zdo.GetPrefab());
-return L.Key("raa_earthworks_021")+prefab.name+L.Key("raa_earthworks_022")+Math.Round((double)pos.x)+", "+Math.Round((double)pos.z)+L.Key("raa_earthworks_023");}
+return L.Key("raa_earthworks_021")+prefab.name+L.Key("raa_earthworks_022")+Math.Round(pos.x)+", "+Math.Round(pos.z)+L.Key("raa_earthworks_023");}
 return null;}
 internal static string Prepare(Segment step,HashSet<ZDOID>own,V[]profile){
 var path=RailBridge.Sample(step,.5);
@@ -111,7 +111,7 @@ if(prefab.GetComponentInChildren<Piece>(true))features|=ObstacleFeatures.Piece;
 if(prefab.GetComponentInChildren<Container>(true))features|=ObstacleFeatures.Container;
 if(prefab.GetComponentInChildren<Character>(true))features|=ObstacleFeatures.Character;
 if(prefab.GetComponent<TeleportWorld>())features|=ObstacleFeatures.Portal;
-var kind=ObstaclePolicy.Classify(((UnityEngine.Object)prefab).name,features);
+var kind=ObstaclePolicy.Classify(prefab.name,features);
 if(kind==ObstacleKind.Ignore)continue;
 // Only natural obstacles may be removed; any other non-ignored kind makes the whole segment
 // refuse.
@@ -128,7 +128,7 @@ var sampledBoxes=StationBoxes(prefab,zdo).ToArray();
 // A station without sampled boxes cannot be checked for clearance, so the segment refuses.
 if(sampledBoxes.Length==0)return L.Key("raa_earthworks_027");
 if(sampledBoxes.Any(box=>path.Any(p=>box.Touches(p,1.125,.4,5.5))))
-return L.Key("raa_earthworks_028")+Math.Round((double)center.x)+", "+Math.Round((double)center.z)+L.Key("raa_earthworks_029");
+return L.Key("raa_earthworks_028")+Math.Round(center.x)+", "+Math.Round(center.z)+L.Key("raa_earthworks_029");
 if(sampledBoxes.Any(box=>pierPath.Any(p=>box.Touches(p,pierRadius,0,0))))return L.Key("raa_bridge_blocked");
 continue;}
 // Old-style rocks keep their colliders under the area root, so those are read instead of the
@@ -149,12 +149,11 @@ var touches=BridgeWorks.IsPier(zdo)?Contact(prefab,zdo,colliders[i],path,1.125,5
 :Contact(prefab,zdo,colliders[i],path,width,destroys?12:5);
 if((touches||Contact(prefab,zdo,colliders[i],pierPath,pierRadius,0,0)))hits.Add(i);}
 if(hits.Count==0)continue;
-if(destroys)return L.Key("raa_earthworks_030")+(kind==ObstacleKind.Container?L.Key("raa_earthworks_031"):kind==ObstacleKind.Building?L.Key("raa_earthworks_032"):L.Key("raa_earthworks_033"))+" «"+((UnityEngine.Object)prefab).name+L.Key("raa_earthworks_034")+Math.Round((double)center.x)+", "+Math.Round((double)center.z)+".";
+if(destroys)return L.Key("raa_earthworks_030")+(kind==ObstacleKind.Container?L.Key("raa_earthworks_031"):kind==ObstacleKind.Building?L.Key("raa_earthworks_032"):L.Key("raa_earthworks_033"))+" «"+prefab.name+L.Key("raa_earthworks_034")+Math.Round(center.x)+", "+Math.Round(center.z)+".";
 if(!AutoClear.Value)return L.Key("raa_earthworks_035");
 // An object owned by another peer cannot be changed here, so the segment waits.
 if(zdo.GetOwner()!=0&&!zdo.IsOwner())return L.Key("raa_earthworks_036");
-var target=zdo;
-actions.Add(new ClearAction{Zdo=target,Apply=()=>Clear(target,prefab,colliders.Length,hits,health)});}
+actions.Add(new ClearAction{Zdo=zdo,Apply=()=>Clear(zdo,prefab,colliders.Length,hits,health)});}
 var ground=new Ground();List<Ground.Region>regions=null;
 BridgeWorks.Validate(step,ground);
 if(AutoGrade.Value)regions=ground.Grade(Points(step).ToArray(),profile);

@@ -40,7 +40,7 @@ internal static class RailBridge
         tracks = a.GetType("Blackforge.Scan", true).GetProperty("Tracks").GetGetMethod();
         objects = AccessTools.Field(typeof(ZDOMan), "m_objectsByID");
         containerLoad = AccessTools.Method(typeof(Container), "Load", Type.EmptyTypes);
-        isGenerated = AccessTools.Method(typeof(ZoneSystem), "IsZoneGenerated", (Type[])null);
+        isGenerated = AccessTools.Method(typeof(ZoneSystem), "IsZoneGenerated");
         if (lines == null || tracks == null || objects == null || containerLoad == null || isGenerated == null)
             throw new MissingMemberException(L.Key("raa_railbridge_001"));
     }
@@ -138,7 +138,7 @@ internal static class RailBridge
         {
             var entry = ItemDrop.ItemData.Load(pkg, (Version.Item)version);
             var prefab = ObjectDB.instance.GetItemPrefab(entry.Item1);
-            if ((UnityEngine.Object)prefab == (UnityEngine.Object)null || (UnityEngine.Object)prefab.GetComponent<ItemDrop>() == (UnityEngine.Object)null)
+            if (prefab == null || prefab.GetComponent<ItemDrop>() == null)
                 throw new InvalidOperationException(L.Key("raa_railbridge_006") + entry.Item1 + L.Key("raa_railbridge_007"));
             var item = entry.Item2;
             item.m_dropPrefab = prefab;
@@ -169,7 +169,7 @@ internal static class RailBridge
             // Amounts are bounded before summing stacks, so a negative or huge cost cannot add
             // items or overflow the running total.
             if (cost.Amount < 0 || cost.Amount > 100000) throw new InvalidOperationException(L.Key("raa_railbridge_010"));
-            var stacks = inventory.GetAllItems().Where(i => (UnityEngine.Object)i.m_dropPrefab != (UnityEngine.Object)null && i.m_dropPrefab.name == cost.Prefab).ToArray();
+            var stacks = inventory.GetAllItems().Where(i => i.m_dropPrefab != null && i.m_dropPrefab.name == cost.Prefab).ToArray();
             // The full amount is checked before anything is removed, so a short cost fails without
             // partly emptying the inventory; earlier costs in the list are still debited only on
             // the returned copy, not on the chest.
@@ -285,7 +285,7 @@ internal static class RailBridge
     {
         // The marker sits at ground level, so the rail height of a straight piece is added to meet
         // track at rail height.
-        var position = V3(marker.GetPosition()) + new V(0, shapes["bf_track_straight"][0].y, 0);
+        var position = V3(marker.GetPosition()) + new V(0, BedOffset, 0);
         var direction = V3(marker.GetRotation() * Vector3.forward);
         if (marker.GetPrefab() == Registry.WayHash)
             return new Goal { Position = position, Direction = direction, Tolerance = 1.25 };
