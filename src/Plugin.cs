@@ -322,7 +322,7 @@ namespace RailroadsAutomation
                 Point = line[end],
                 Outward = (line[end] - line[side == 0 ? 1 : end - 1]).Unit,
             };
-            }
+        }
 
         static System.Collections.Generic.List<End> Connections(End current, V[][] lines)
         {
@@ -363,8 +363,8 @@ namespace RailroadsAutomation
                 {
                     var option = Endpoint(lines, line, side);
                     double value = (option.Point - requested).Length;
-                    // For a start, an end whose outward direction is within about 78 degrees of
-                    // the heading (dot at or below 0.2) is skipped.
+                    // For a start, an end whose outward direction is more than about 78 degrees
+                    // off the heading (dot at or below 0.2) is skipped.
                     if (value >= distance || (start && V.Dot(option.Outward, heading) <= .2)
                         || (!start && Connections(option, lines).Count > 0)) continue;
                     best = option;
@@ -404,12 +404,12 @@ namespace RailroadsAutomation
                     for (var index = 1; index < path.Length; index++)
                         existing += (path[index] - path[index - 1]).Length;
 
-                        // The walk stops at 512 m of existing track or 256 lines so long networks
-                        // cannot make it run unbounded.
-                        if (existing > 512 || passed.Count >= 256)
-                            throw new InvalidOperationException(L.Key("raa_railanchors_008"));
-                        passed.Add(path);
-                        best = Endpoint(lines, candidate.Line, 1 - candidate.Side);
+                    // The walk stops at 512 m of existing track or 256 lines so long networks
+                    // cannot make it run unbounded.
+                    if (existing > 512 || passed.Count >= 256)
+                        throw new InvalidOperationException(L.Key("raa_railanchors_008"));
+                    passed.Add(path);
+                    best = Endpoint(lines, candidate.Line, 1 - candidate.Side);
                 }
             }
 
