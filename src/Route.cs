@@ -112,11 +112,11 @@ namespace RailroadsAutomation
                 int i = 0;
                 while (i * 2 + 1 < nodes.Count)
                 {
-                    int f = i * 2 + 1;
-                    if (f + 1 < nodes.Count && Less(nodes[f + 1], nodes[f])) f++;
-                    if (!Less(nodes[f], last)) break;
-                    nodes[i] = nodes[f];
-                    i = f;
+                    int child = i * 2 + 1;
+                    if (child + 1 < nodes.Count && Less(nodes[child + 1], nodes[child])) child++;
+                    if (!Less(nodes[child], last)) break;
+                    nodes[i] = nodes[child];
+                    i = child;
                 }
                 nodes[i] = last;
                 return result;
@@ -155,7 +155,7 @@ namespace RailroadsAutomation
         {
             if (goal == null || !goal.Position.Finite || !goal.Direction.Finite || goal.Tolerance < .01 || goal.Tolerance > 2 || double.IsNaN(goal.Tolerance) || (goal.Position - start).Length > 3000) throw new InvalidOperationException(L.Key("raa_route_004"));
             Heap queue = new Heap();
-            Dictionary<string, double> inputs = new Dictionary<string, double>();
+            Dictionary<string, double> expanded = new Dictionary<string, double>();
             long order = 0;
             queue.Push(new Node { P = start, D = direction, F = (goal.Position - start).Length });
             // The visit budget counts pops, including stale and re-queued nodes, so a costly
@@ -163,12 +163,12 @@ namespace RailroadsAutomation
             for (int visits = 0; queue.Count > 0 && visits++ < maximum; )
             {
                 Node n = queue.Pop();
-                string input = Key(n.P, n.D);
+                string key = Key(n.P, n.D);
                 if (stats != null) stats.Popped++;
                 double best;
                 // A stale duplicate is skipped when the same key was already expanded at no higher
                 // cost.
-                if (inputs.TryGetValue(input, out best) && best <= n.G) continue;
+                if (expanded.TryGetValue(key, out best) && best <= n.G) continue;
                 // Terrain cost is applied lazily, on pop rather than on push, so it is only
                 // computed for nodes that reach the front of the queue. Infinite, NaN or negative
                 // cost discards the node.
@@ -184,7 +184,7 @@ namespace RailroadsAutomation
                     if (extra > 0) { n.Order = ++order; queue.Push(n); continue; }
                 }
                 // The key is recorded only when the node is expanded, not when it is pushed.
-                inputs[input] = n.G;
+                expanded[key] = n.G;
                 if (stats != null) stats.Expanded++;
                 // Success needs the point within Tolerance and, when MatchDirection is set, an
                 // angle within about 18 degrees, since the cosine must exceed 0.95.
@@ -212,7 +212,7 @@ namespace RailroadsAutomation
                     // Each step costs its length plus 0.05, plus a turn term equal to 0.25 × (1 −
                     // cos angle). A straight step adds no turn cost.
                     double g = n.G + piece.Length + .05 + turn * .25, old;
-                    if (inputs.TryGetValue(Key(end, candidate.Direction), out old) && old <= g) continue;
+                    if (expanded.TryGetValue(Key(end, candidate.Direction), out old) && old <= g) continue;
                     // The heuristic weights distance by 1.15, which favours speed over optimality.
                     // Within 12 units of the goal, misalignment with the goal direction adds up to
                     // 6.

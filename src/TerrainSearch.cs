@@ -23,11 +23,11 @@ namespace RailroadsAutomation
                     for (int i = 1; i < pieces; i++)
                     {
                         V p = previous + (next.Position - previous) * (i / (double)pieces);
-                        double sea = height(p);
+                        double ground = height(p);
                         // Without bridges, points whose sampled height is within 0.5 of the water
                         // level or above it are placed at height + bed.
-                        if (bridges) p.y = BridgeRules.Guide(p.y, sea, water, bed, threshold);
-                        else if (sea >= water - .5) p.y = sea + bed;
+                        if (bridges) p.y = BridgeRules.Guide(p.y, ground, water, bed, threshold);
+                        else if (ground >= water - .5) p.y = ground + bed;
                         checkpoints.Add(new Goal { Position = p, Tolerance = 1.5 });
                     }
                 }
